@@ -104,17 +104,17 @@ public sealed partial class DictationEngine : IAsyncDisposable
     {
         lock (_dispatchLock)
         {
-            // Toggling records under the Primary trigger. While it is on, hotkey presses are
-            // ignored, but a Primary release stops it.
+            // Toggling records under the Dictation trigger. While it is on, hotkey presses are
+            // ignored, but a Dictation release stops it.
             if (_recordingRequested)
             {
                 _pressedTrigger = null;
-                RequestRecordingLocked(false, HotkeyTrigger.Primary);
+                RequestRecordingLocked(false, HotkeyTrigger.Dictation);
             }
             else
             {
-                _pressedTrigger = HotkeyTrigger.Primary;
-                RequestRecordingLocked(true, HotkeyTrigger.Primary);
+                _pressedTrigger = HotkeyTrigger.Dictation;
+                RequestRecordingLocked(true, HotkeyTrigger.Dictation);
             }
         }
     }
@@ -241,8 +241,8 @@ public sealed partial class DictationEngine : IAsyncDisposable
         {
             if (State != DictationState.Recording) return;
             // The target guard is captured at stop time, before capture is cancelled, and only for
-            // Command or Rewrite utterances.
-            _deliveryGuard = _utteranceTrigger is HotkeyTrigger.Command or HotkeyTrigger.Rewrite
+            // Polish or Translate utterances.
+            _deliveryGuard = _utteranceTrigger is HotkeyTrigger.Polish or HotkeyTrigger.Translate
                 ? _captureTarget?.Invoke()
                 : null;
             Trace("stop requested; cancelling microphone capture");
@@ -332,11 +332,11 @@ public sealed partial class DictationEngine : IAsyncDisposable
             releasedAt, TimeSpan.FromSeconds(audio.Length / 16000d),
             _clock.Now - releasedAt, corrected, correction.Applied);
 
-        if (_utteranceTrigger is HotkeyTrigger.Command or HotkeyTrigger.Rewrite)
+        if (_utteranceTrigger is HotkeyTrigger.Polish or HotkeyTrigger.Translate)
         {
-            var kind = _utteranceTrigger == HotkeyTrigger.Command
-                ? TextTransformKind.Command
-                : TextTransformKind.Rewrite;
+            var kind = _utteranceTrigger == HotkeyTrigger.Polish
+                ? TextTransformKind.Polish
+                : TextTransformKind.Translate;
             if (_transform is null)
             {
                 // Completed still fires, so the uncorrected result is kept even though nothing is
@@ -366,7 +366,7 @@ public sealed partial class DictationEngine : IAsyncDisposable
         Completed?.Invoke(this, result);
         if (!_shouldInject()) return;
         if (!await InjectCorrectedAsync(corrected).ConfigureAwait(false))
-            Fail("Transcription completed, but the text could not be inserted into the focused application.");
+            Fail(InsertFailedMessage);
     }
 
     private async Task RunTransformAsync(

@@ -72,7 +72,7 @@ public sealed class GeminiTextTransformProvider(HttpClient client) : ITextTransf
         using var http = new HttpRequestMessage(HttpMethod.Post,
             $"https://generativelanguage.googleapis.com/v1beta/models/{model}:generateContent");
         http.Headers.Add("x-goog-api-key", apiKey);
-        http.Content = JsonContent.Create(request, TransformJsonContext.Default.GeminiRequest);
+        http.Content = JsonContent.Create(request, ProviderJsonContext.Default.GeminiRequest);
         using var response = await client.SendAsync(http, HttpCompletionOption.ResponseHeadersRead, cancellationToken)
             .ConfigureAwait(false);
         if (!response.IsSuccessStatusCode)

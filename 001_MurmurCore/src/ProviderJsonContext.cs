@@ -15,6 +15,7 @@ namespace Murmur.Core;
     PropertyNamingPolicy = JsonKnownNamingPolicy.SnakeCaseLower)]
 [JsonSerializable(typeof(ClaudeRequest))]
 [JsonSerializable(typeof(OpenAiRequest))]
+[JsonSerializable(typeof(GeminiRequest))]
 internal sealed partial class ProviderJsonContext : JsonSerializerContext
 {
 }

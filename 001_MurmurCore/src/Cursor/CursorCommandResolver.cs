@@ -49,7 +49,7 @@ public sealed class CursorCommandResolver
             // become free text.
             if (words[i][0] is '/' or '@')
             {
-                var head = CursorTokenSplitter.Split(words[i]).HeadToken;
+                var head = CursorTokenSplitter.Split(words[i]).Token;
                 if (head.Length > 1)
                 {
                     return Resolved(head, words, i + 1, JoinLeading(words, i));
