@@ -118,15 +118,17 @@ public class ProviderTests
     }
 }
 
-internal sealed class FakeRunner(CursorCliResult result) : ICursorCliRunner
+/// <summary>Answers once <paramref name="gate"/> completes, as a real agent answers some time later.</summary>
+internal sealed class FakeRunner(CursorCliResult result, Task? gate = null) : ICursorCliRunner
 {
     public string[]? Arguments { get; private set; }
     public string? ApiKey { get; private set; }
 
-    public Task<CursorCliResult> RunAsync(IReadOnlyList<string> arguments, string apiKey, CancellationToken cancellationToken)
+    public async Task<CursorCliResult> RunAsync(IReadOnlyList<string> arguments, string apiKey, CancellationToken cancellationToken)
     {
         Arguments = [.. arguments];
         ApiKey = apiKey;
-        return Task.FromResult(result);
+        await (gate ?? Task.CompletedTask);
+        return result;
     }
 }
