@@ -346,8 +346,10 @@ public sealed partial class DictationEngine : IAsyncDisposable
                 return;
             }
             // Delivery is allowed only while the engine is not disposed, injection is still
-            // allowed, no newer recording has started (revision unchanged), the engine is idle,
-            // and the target guard approves. With no guard, delivery is always refused.
+            // allowed, no newer recording has started (revision unchanged), the engine is not
+            // recording, and the target guard approves. A transform that answers before this
+            // utterance's Transcribing state ends is still delivered. With no guard, delivery is
+            // always refused.
             var revision = Volatile.Read(ref _recordingRevision);
             var guard = _deliveryGuard;
             // Finished tasks are pruned so the list only holds pending transforms, which
@@ -359,7 +361,7 @@ public sealed partial class DictationEngine : IAsyncDisposable
                 () => !_disposed
                     && _shouldInject()
                     && revision == Volatile.Read(ref _recordingRevision)
-                    && State == DictationState.Idle
+                    && State != DictationState.Recording
                     && (guard?.Invoke() ?? false)));
             return;
         }

@@ -118,17 +118,15 @@ public class ProviderTests
     }
 }
 
-/// <summary>Answers once <paramref name="gate"/> completes, as a real agent answers some time later.</summary>
-internal sealed class FakeRunner(CursorCliResult result, Task? gate = null) : ICursorCliRunner
+internal sealed class FakeRunner(CursorCliResult result) : ICursorCliRunner
 {
     public string[]? Arguments { get; private set; }
     public string? ApiKey { get; private set; }
 
-    public async Task<CursorCliResult> RunAsync(IReadOnlyList<string> arguments, string apiKey, CancellationToken cancellationToken)
+    public Task<CursorCliResult> RunAsync(IReadOnlyList<string> arguments, string apiKey, CancellationToken cancellationToken)
     {
         Arguments = [.. arguments];
         ApiKey = apiKey;
-        await (gate ?? Task.CompletedTask);
-        return result;
+        return Task.FromResult(result);
     }
 }

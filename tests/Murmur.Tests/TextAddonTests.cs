@@ -8,7 +8,6 @@ public class TextAddonTests
     private readonly string _folder = Wait.TempFolder();
     private readonly FakeHotkeys _hotkeys = new();
     private readonly FakeDesktop _desktop = new();
-    private readonly TaskCompletionSource _agentAnswers = new();
     private TranscriptStore? _store;
 
     private DictationEngine Engine(string? key, bool keepHistory = true, bool canDeliver = true)
@@ -16,7 +15,7 @@ public class TextAddonTests
         var settings = new AppSettings(Path.Combine(_folder, "settings.json"));
         settings.Update(new SettingsData { TextProvider = "cursor", TextModel = "auto", KeepHistory = keepHistory });
         _store = new TranscriptStore(Path.Combine(_folder, "transcripts.jsonl"));
-        var runner = new FakeRunner(new CursorCliResult(0, "Hello there."), _agentAnswers.Task);
+        var runner = new FakeRunner(new CursorCliResult(0, "Hello there."));
         var service = new TextAddonService(settings, new FakeKeys(key), _store, _desktop,
             [new CursorTextTransformProvider(new HttpClient(), runner)]);
         var capture = new FakeCapture { Samples = Enumerable.Repeat(0.1f, 16_000).ToArray() };
@@ -24,20 +23,14 @@ public class TextAddonTests
             transform: service.TransformAsync, captureTarget: () => () => canDeliver);
     }
 
-    /// <summary>Speaks under the trigger, and lets the agent answer once the engine is idle again.</summary>
-    private async Task Speak(DictationEngine engine, HotkeyTrigger trigger)
-    {
-        _hotkeys.Tap(trigger);
-        await Wait.Until(() => _store!.Records.Count == 1 && engine.State == DictationState.Idle);
-        _agentAnswers.SetResult();
-    }
-
     private TranscriptRecord Record => Assert.Single(_store!.Records);
 
     [Fact]
     public async Task APolishUtteranceTypesTheProvidersTextAndKeepsBoth()
     {
-        await Speak(Engine("k"), HotkeyTrigger.Polish);
+        Engine("k");
+
+        _hotkeys.Tap(HotkeyTrigger.Polish);
 
         await Wait.Until(() => _desktop.Typed.Count == 1);
         Assert.Equal("Hello there.", _desktop.Typed[0]);
@@ -51,9 +44,9 @@ public class TextAddonTests
     {
         var engine = Engine("k", canDeliver: false);
 
-        await Speak(engine, HotkeyTrigger.Translate);
+        _hotkeys.Tap(HotkeyTrigger.Translate);
 
-        await Wait.Until(() => Record.TransformStatus == "Completed");
+        await Wait.Until(() => _store!.Records.Count == 1 && Record.TransformStatus == "Completed");
         await engine.DisposeAsync();
         Assert.Equal("English", Record.TargetLanguage);
         Assert.Empty(_desktop.Typed);
@@ -64,7 +57,7 @@ public class TextAddonTests
     {
         var engine = Engine(null);
 
-        await Speak(engine, HotkeyTrigger.Polish);
+        _hotkeys.Tap(HotkeyTrigger.Polish);
 
         await Wait.Until(() => engine.LastError is not null);
         Assert.Equal("Enter a Cursor API key.", engine.LastError);
@@ -75,7 +68,9 @@ public class TextAddonTests
     [Fact]
     public async Task WithoutHistoryTheRecordStaysOutOfTheFile()
     {
-        await Speak(Engine("k", keepHistory: false), HotkeyTrigger.Polish);
+        Engine("k", keepHistory: false);
+
+        _hotkeys.Tap(HotkeyTrigger.Polish);
 
         await Wait.Until(() => _desktop.Typed.Count == 1);
         Assert.Equal("Completed", Record.TransformStatus);
