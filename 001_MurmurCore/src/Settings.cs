@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 
 namespace Murmur.Core;
@@ -76,7 +77,7 @@ public sealed class AppSettings
             // A file holding only the JSON literal null deserializes to null, so it also falls
             // back to defaults; properties absent from the file keep their initializer values.
             return File.Exists(path)
-                ? JsonSerializer.Deserialize(File.ReadAllText(path), SettingsJsonContext.Default.SettingsData)
+                ? JsonSerializer.Deserialize(WithDefaults(File.ReadAllText(path)), SettingsJsonContext.Default.SettingsData)
                     ?? new SettingsData()
                 : new SettingsData();
         }
@@ -86,5 +87,17 @@ public sealed class AppSettings
         {
             return new SettingsData();
         }
+    }
+
+    /// <summary>
+    /// The source generator sets every init-only property when it builds the record, so a property absent
+    /// from the file would come back as 0 or false: the file is laid over the defaults first.
+    /// </summary>
+    private static string WithDefaults(string json)
+    {
+        if (JsonNode.Parse(json) is not JsonObject file) return json;
+        var merged = JsonSerializer.SerializeToNode(new SettingsData(), SettingsJsonContext.Default.SettingsData)!.AsObject();
+        foreach (var (name, value) in file) merged[name] = value?.DeepClone();
+        return merged.ToJsonString();
     }
 }

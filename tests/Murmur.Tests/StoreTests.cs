@@ -47,7 +47,7 @@ public class StoreTests
     }
 
     [Fact]
-    public void SettingsRoundTripAndACorruptFileGivesDefaults()
+    public void SettingsRoundTripAndMissingFieldsKeepTheirDefaults()
     {
         var path = Path.Combine(Wait.TempFolder(), "settings.json");
         new AppSettings(path).Update(new SettingsData { PolishEnabled = true, TextProvider = "claude", PolishStyle = TextTransformStyle.Rewrite });
@@ -56,8 +56,32 @@ public class StoreTests
         Assert.Equal(("claude", TextTransformStyle.Rewrite, TextTransformStyle.Preset), (data.TextProvider, data.StyleFor(TextTransformKind.Polish), data.StyleFor(TextTransformKind.Translate)));
         Assert.True(data.PolishEnabled);
 
+        File.WriteAllText(path, """{"PolishEnabled":true}""");
+        Assert.Equal(new SettingsData { PolishEnabled = true }, new AppSettings(path).Data);
         File.WriteAllText(path, "{ not json");
         Assert.Equal(new SettingsData(), new AppSettings(path).Data);
+    }
+}
+
+public class DataMigrationTests
+{
+    [Fact]
+    public void LegacyDataMovesInWithoutReplacingCurrentData()
+    {
+        var root = Wait.TempFolder();
+        var legacy = Directory.CreateDirectory(Path.Combine(root, AppIdentity.LegacyDataFolderName)).FullName;
+        var current = Directory.CreateDirectory(Path.Combine(root, AppIdentity.DataFolderName)).FullName;
+        File.WriteAllText(Path.Combine(legacy, "dictionary.txt"), "old");
+        File.WriteAllText(Path.Combine(legacy, "settings.json"), "old");
+        File.WriteAllText(Path.Combine(current, "settings.json"), "current");
+        Directory.CreateDirectory(Path.Combine(legacy, "models"));
+        Directory.CreateDirectory(Path.Combine(current, "models"));
+
+        Assert.Equal(["models", "dictionary.txt"], DataMigration.Run(root));
+
+        Assert.Equal("old", File.ReadAllText(Path.Combine(current, "dictionary.txt")));
+        Assert.Equal("current", File.ReadAllText(Path.Combine(current, "settings.json")));
+        Assert.Equal("old", File.ReadAllText(Path.Combine(legacy, "settings.json")));
     }
 }
 
