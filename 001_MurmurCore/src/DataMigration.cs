@@ -1,14 +1,16 @@
+using Murmur.Abstractions;
+
 namespace Murmur.Core;
 
 /// <summary>
-/// One-time migration of user data from the old DORVERENDictate location to the new
-/// Murmur location. Models, settings and the learning data (<c>transcripts.jsonl</c>,
+/// One-time migration of user data from the legacy Murmur location to the current
+/// DORVERENDictate location. Models, settings and the learning data (<c>transcripts.jsonl</c>,
 /// <c>cursor-skills.json</c>) live in <c>%LOCALAPPDATA%</c>. Runs once, before
-/// anything else touches user data, and never overwrites existing Murmur data.
+/// anything else touches user data, and never overwrites existing data.
 /// </summary>
 public static class DataMigration
 {
-    // Entries under %LOCALAPPDATA%\Murmur\ that are user data (models + learning
+    // Entries under %LOCALAPPDATA%\DORVERENDictate\ that are user data (models + learning
     // data). Logs, updates and caches are per-install artefacts and not migrated.
     private static readonly string[] UserData =
         ["models", "settings.json", "dictionary.txt", "transcripts.jsonl", "cursor-skills.json"];
@@ -18,8 +20,8 @@ public static class DataMigration
 
     public static IReadOnlyList<string> Run(string localAppData)
     {
-        var newRoot = Path.Combine(localAppData, "Murmur");
-        var oldRoot = Path.Combine(localAppData, "DORVERENDictate");
+        var newRoot = Path.Combine(localAppData, AppIdentity.DataFolderName);
+        var oldRoot = Path.Combine(localAppData, AppIdentity.LegacyDataFolderName);
 
         var migrated = new List<string>();
         foreach (var item in UserData)
@@ -36,7 +38,7 @@ public static class DataMigration
 
             try
             {
-                // The move targets need their parent folder; this does nothing when the Murmur
+                // The move targets need their parent folder; this does nothing when the data
                 // folder already exists.
                 Directory.CreateDirectory(newRoot);
                 // Directory.Move and File.Move fail when the target exists, so the empty directory

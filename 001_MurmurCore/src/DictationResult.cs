@@ -10,4 +10,15 @@ public sealed record DictationResult(
     TimeSpan AudioDuration,
     TimeSpan ProcessingTime,
     string Text,
-    IReadOnlyList<AppliedCorrection> Corrections);
+    IReadOnlyList<AppliedCorrection> Corrections)
+{
+    /// <summary>The history record of this dictation, before any transform.</summary>
+    public TranscriptRecord ToRecord() => new()
+    {
+        At = At,
+        AudioSeconds = AudioDuration.TotalSeconds,
+        ProcessingSeconds = ProcessingTime.TotalSeconds,
+        Text = Text,
+        Corrections = Corrections,
+    };
+}

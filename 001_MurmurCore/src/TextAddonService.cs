@@ -19,13 +19,8 @@ public sealed class TextAddonService(
         // Read once, so that a settings change mid-request cannot mix two configurations.
         var data = settings.Data;
         var style = data.StyleFor(kind);
-        var record = new TranscriptRecord
+        var record = result.ToRecord() with
         {
-            At = result.At,
-            AudioSeconds = result.AudioDuration.TotalSeconds,
-            ProcessingSeconds = result.ProcessingTime.TotalSeconds,
-            Text = result.Text,
-            Corrections = result.Corrections,
             TransformKind = kind,
             TransformModel = data.TextModel,
             TransformStyle = style,

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Murmur.Abstractions;
 
 namespace Murmur.Core.Cursor;
 
@@ -188,5 +189,5 @@ public sealed class CursorSkillCatalog
     /// <summary>Per-user skill alias file path.</summary>
     public static string DefaultPath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-        "NortaVio", "cursor-skills.json");
+        AppIdentity.DataFolderName, "cursor-skills.json");
 }
