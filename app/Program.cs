@@ -51,8 +51,9 @@ engine.Start();
 while (Console.ReadLine() is { } line)
 {
     var parts = line.Split(':', 2);
+    var verb = parts[0].Trim();
     var words = parts.Length == 2 ? parts[1].Trim() : string.Empty;
-    HotkeyTrigger? trigger = parts[0].Trim() switch
+    HotkeyTrigger? trigger = verb switch
     {
         "dictate" => HotkeyTrigger.Dictation,
         "command" => HotkeyTrigger.CursorCommand,
@@ -64,11 +65,11 @@ while (Console.ReadLine() is { } line)
         Console.WriteLine($"No key is bound to {key}; switch it on in settings.json.");
     else if (trigger is { } held)
         await UtterAsync(words, () => hotkeys.Press(held), () => hotkeys.Release(held));
-    else if (parts[0].Trim() == "record")
+    else if (verb == "record")
         await UtterAsync(words, engine.TogglePushToTalk, engine.TogglePushToTalk);
-    else if (parts[0].Trim() == "focus")
+    else if (verb == "focus")
         desktop.Focus(words);
-    else if (line.Trim().Length > 0)
+    else if (verb.Length > 0)
         Console.WriteLine("Lines: dictate:, command:, polish:, translate:, record: <words>, or focus: <window title>.");
 }
 await engine.DisposeAsync();
