@@ -43,6 +43,8 @@ public class CursorTests
         Assert.Equal(new CursorCommandInjection("/deploy", "now", "please"), resolver.Resolve("please deploy now").Injection);
         Assert.Equal(new CursorCommandInjection("@", "", "", false), resolver.Resolve("arroba").Injection);
         Assert.Equal(CursorResolutionStatus.NotACommand, resolver.Resolve("just a sentence").Status);
+        Assert.Equal(CursorResolutionStatus.NotACommand, resolver.Resolve("meet me at the office").Status);
+        Assert.Equal(CursorResolutionStatus.NotACommand, resolver.Resolve("what is that file").Status);
     }
 
     [Fact]

@@ -60,8 +60,10 @@ public sealed class CursorCommandResolver
         // Speech recognition can drop the leading slash on /luc (e.g. "luc na sprint") — accept inline skill aliases too.
         for (var start = 0; start < words.Length; start++)
         {
-            // A cue is searched at every word position, and the first position that matches wins.
-            // For "abre o file readme", the leading text is "abre o".
+            // A cue is searched at every word position, and the first position that resolves wins.
+            // For "abre o file readme", the leading text is "abre o". After the first word a cue
+            // may be an ordinary word ("meet me at the office"), so there it counts only when the
+            // name after it resolves.
             var (cueKind, afterCue) = CursorCueParser.ParseLeadingCue(
                 string.Join(' ', words.AsSpan(start).ToArray()),
                 _skills.SkillCues,
@@ -71,6 +73,7 @@ public sealed class CursorCommandResolver
             var leading = JoinLeading(words, start);
             if (string.IsNullOrWhiteSpace(afterCue))
             {
+                if (start > 0) continue;
                 // A bare file cue still injects an empty "@". A bare skill cue is an error.
                 return cueKind == CursorCueKind.File
                     ? new CursorCommandResolution(CursorResolutionStatus.Resolved, new CursorCommandInjection("@", string.Empty, leading, false))
@@ -78,11 +81,12 @@ public sealed class CursorCommandResolver
             }
 
             var nameWords = afterCue.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            // Once a cue is found, a failed lookup is returned as is. The inline-alias fallback
-            // below is never tried.
-            return cueKind == CursorCueKind.Skill
+            // A failed lookup after a leading cue is returned as is. After a later cue the next
+            // position, then the inline-alias fallback below, is tried.
+            var resolution = cueKind == CursorCueKind.Skill
                 ? ResolveSkill(nameWords, leading)
                 : ResolveFile(nameWords, leading);
+            if (start == 0 || resolution.Status == CursorResolutionStatus.Resolved) return resolution;
         }
 
         return ResolveInlineSkillAlias(words);
