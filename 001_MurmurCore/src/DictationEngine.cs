@@ -199,6 +199,9 @@ public sealed partial class DictationEngine : IAsyncDisposable
             _buffer = [];
             _utteranceTrigger = trigger;
             _startedAt = _clock.Now;
+            // A microphone failure ends a recording with no end step, which leaves its token
+            // source here.
+            _recording?.Dispose();
             _recording = new CancellationTokenSource();
             SetState(DictationState.Recording);
             Trace("recording started; opening microphone");
