@@ -57,7 +57,7 @@ public sealed partial class DictationEngine : IAsyncDisposable
         _dictionary = dictionary;
         _clock = clock ?? SystemClock.Instance;
         _shouldInject = shouldInject ?? (() => true);
-        _hotkeyBindings = hotkeyBindings ?? (() => new HotkeyBindings(0xA3, null, null, null));
+        _hotkeyBindings = hotkeyBindings ?? (() => new HotkeyBindings(MurmurDefaults.PushToTalkKey, null, null, null));
         _cursorContext = cursorContext;
         _transform = transform;
         _captureTarget = captureTarget;
@@ -332,7 +332,7 @@ public sealed partial class DictationEngine : IAsyncDisposable
         var corrected = correction.Text;
         LastError = null;
         var result = new DictationResult(
-            releasedAt, TimeSpan.FromSeconds(audio.Length / 16000d),
+            releasedAt, TimeSpan.FromSeconds((double)audio.Length / AudioChunk.SampleRate),
             _clock.Now - releasedAt, corrected, correction.Applied);
 
         if (_utteranceTrigger is HotkeyTrigger.Polish or HotkeyTrigger.Translate)

@@ -12,5 +12,5 @@ public sealed record CursorUtteranceContext(
     CursorCommandResolver Resolver,
     ICursorCommandInjector Injector,
     IFocusDetector Focus,
-    int PrefixDelayMs = 250,
-    int CharacterDelayMs = 15);
+    int PrefixDelayMs = MurmurDefaults.PrefixDelayMs,
+    int CharacterDelayMs = MurmurDefaults.CharacterDelayMs);
