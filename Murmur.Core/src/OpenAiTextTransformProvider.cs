@@ -31,13 +31,12 @@ public sealed class OpenAiTextTransformProvider : ITextTransformProvider
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", apiKey);
         using var document = await TextProviderHttp
             .SendAsync(_client, request, DisplayName, cancellationToken).ConfigureAwait(false);
-        var models = document.RootElement.GetProperty("data").EnumerateArray()
+        return document.RootElement.GetProperty("data").EnumerateArray()
             .Select(item => item.GetProperty("id").GetString() ?? "")
             .Where(id => ChatPrefixes.Any(prefix => id.StartsWith(prefix, StringComparison.Ordinal))
                 && !NotChat.Any(word => id.Contains(word, StringComparison.Ordinal)))
             .OrderDescending(StringComparer.Ordinal)
             .ToArray();
-        return models;
     }
 
     public async Task<string> TransformAsync(string apiKey, string model,
