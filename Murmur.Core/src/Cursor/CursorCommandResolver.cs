@@ -13,7 +13,7 @@ public readonly record struct CatalogMatch(CatalogMatchStatus Status, string? To
 
 /// <summary>
 /// Turns corrected dictation (skill/file cue + name, or inline <c>/skill</c> / <c>@path</c>) into an injection.
-/// Pure decision logic — sends nothing (see <see cref="CursorInputInjector"/>).
+/// Pure decision logic — sends nothing (see <see cref="ICursorCommandInjector"/>).
 /// </summary>
 public sealed class CursorCommandResolver
 {

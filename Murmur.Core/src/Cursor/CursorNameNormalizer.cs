@@ -12,9 +12,9 @@ public static class CursorNameNormalizer
     {
         if (string.IsNullOrWhiteSpace(input)) return string.Empty;
         // Invariant lowering keeps keys identical regardless of the current culture.
-        var span = input.Trim().ToLowerInvariant();
-        var sb = new StringBuilder(span.Length);
-        foreach (var ch in span)
+        var lowered = input.Trim().ToLowerInvariant();
+        var sb = new StringBuilder(lowered.Length);
+        foreach (var ch in lowered)
         {
             if (ch is '-' or '_' or '/' or '\\')
             {
@@ -33,7 +33,7 @@ public static class CursorNameNormalizer
             sb.Append(ch);
         }
 
-        var tokens = string.Join(' ', sb.ToString().Split(' ', StringSplitOptions.RemoveEmptyEntries)).Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var tokens = sb.ToString().Split(' ', StringSplitOptions.RemoveEmptyEntries);
         for (var i = 0; i < tokens.Length; i++)
         {
             // Only whole tokens map: "sprint dois" becomes "sprint 2", but "doismil" is unchanged.
