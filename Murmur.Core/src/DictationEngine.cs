@@ -332,7 +332,7 @@ public sealed partial class DictationEngine : IAsyncDisposable
         var corrected = correction.Text;
         LastError = null;
         var result = new DictationResult(
-            releasedAt, TimeSpan.FromSeconds((double)audio.Length / AudioChunk.SampleRate),
+            releasedAt, new AudioChunk(audio).Duration,
             _clock.Now - releasedAt, corrected, correction.Applied);
 
         if (_utteranceTrigger is HotkeyTrigger.Polish or HotkeyTrigger.Translate)
